@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Threading;
-using Android_Remote_Viewer;
 using Device;
 using Xunit;
 

@@ -22,7 +22,6 @@ namespace Android.App
     public enum Result { Canceled, Ok }
     public enum StartCommandResult { NotSticky }
     public enum StartCommandFlags { }
-    public enum StopForegroundFlags { Remove }
     public enum NotificationImportance { Low }
 
     public sealed class ActivityAttribute : Attribute
@@ -83,7 +82,6 @@ namespace Android.App
         public virtual void OnDestroy() { }
         public abstract IBinder OnBind(Intent intent);
         public void StartForeground(int id, Notification notification, ForegroundService foregroundServiceType) => Notification = notification;
-        public void StopForeground(StopForegroundFlags flags) => Notification = null;
     }
 
     public class NotificationChannel { public NotificationChannel(string id, string name, NotificationImportance importance) { } }
@@ -121,6 +119,7 @@ namespace Android.Content
     {
         public const string MediaProjectionService = "media_projection";
         public const string NotificationService = "notification";
+        public string PackageName => "com.remoteviewer";
         static readonly Dictionary<BroadcastReceiver, string> Receivers = new();
         internal static readonly Dictionary<Type, Service> Services = new();
 
@@ -162,6 +161,7 @@ namespace Android.Content
 
         public Intent(string action) { Action = action; }
         public Intent(Context packageContext, Type type) { Component = type; }
+        public Intent SetPackage(string packageName) => this;
         public Intent PutExtra(string name, object value) { _extras[name] = value; return this; }
         public string GetStringExtra(string name) => (string)_extras.GetValueOrDefault(name);
         public int GetIntExtra(string name, int defaultValue) => (int?)_extras.GetValueOrDefault(name) ?? defaultValue;
@@ -262,8 +262,12 @@ namespace Android.Media.Projection
 
     public class MediaProjection
     {
-        public VirtualDisplay CreateVirtualDisplay(string name, int width, int height, int dpi, DisplayFlags flags, Surface surface, VirtualDisplay.Callback callback, Handler handler) => new();
+        Callback _callback;
+
+        public VirtualDisplay CreateVirtualDisplay(string name, int width, int height, int dpi, DisplayFlags flags, Surface surface, VirtualDisplay.Callback callback, Handler handler) => _callback == null ? throw new InvalidOperationException() : new();
+        public void RegisterCallback(Callback callback, Handler handler) => _callback = callback;
         public void Stop() { }
+        public abstract class Callback { }
     }
 }
 

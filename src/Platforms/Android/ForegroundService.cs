@@ -28,8 +28,7 @@ namespace Android_Remote_Viewer
 
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
-            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
-                ((NotificationManager)GetSystemService(NotificationService)).CreateNotificationChannel(new NotificationChannel("broadcast", "Broadcast", NotificationImportance.Low));
+            ((NotificationManager)GetSystemService(NotificationService)).CreateNotificationChannel(new NotificationChannel("broadcast", "Broadcast", NotificationImportance.Low));
             var notification = new Notification.Builder(this, "broadcast").SetContentTitle("Broadcasting the screen").SetSmallIcon(Android.Resource.Drawable.IcMenuShare);
             StartForeground(1, notification.Build(), Android.Content.PM.ForegroundService.TypeMediaProjection);
             _id = RandomNumberGenerator.GetInt32(100000000, 1000000000).ToString();
@@ -38,16 +37,13 @@ namespace Android_Remote_Viewer
 
             _projection = ((MediaProjectionManager)GetSystemService(MediaProjectionService)).GetMediaProjection((int)Result.Ok, (Intent)intent.GetParcelableExtra("projection"));
             _reader = ImageReader.NewInstance(720, 1280, (ImageFormatType)Format.Rgba8888, 2);
+            _projection.RegisterCallback(new ProjectionCallback(), null);
             _display = _projection.CreateVirtualDisplay("RemoteViewer", 720, 1280, 320, (DisplayFlags)VirtualDisplayFlags.AutoMirror, _reader.Surface, null, null);
             var started = DateTime.UtcNow;
             _timer = new Timer(_ => SendBroadcast(new Intent("UPDATE_TIMER").PutExtra("seconds", (long)(DateTime.UtcNow - started).TotalSeconds)), null, 1000, 1000);
 
             _idSyncReceiver = new IdSyncReceiver(this);
-            var intentFilter = new IntentFilter("REQUEST_ID_SYNC");
-            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
-                RegisterReceiver(_idSyncReceiver, intentFilter, ReceiverFlags.NotExported);
-            else
-                RegisterReceiver(_idSyncReceiver, intentFilter);
+            RegisterReceiver(_idSyncReceiver, new IntentFilter("REQUEST_ID_SYNC"), ReceiverFlags.NotExported);
             SendId();
             return StartCommandResult.NotSticky;
         }
@@ -60,11 +56,10 @@ namespace Android_Remote_Viewer
             _display.Release();
             _reader.Close();
             _projection.Stop();
-            StopForeground(StopForegroundFlags.Remove);
             base.OnDestroy();
         }
 
-        void SendId() => SendBroadcast(new Intent("UPDATE_ID").PutExtra("id", _id).PutExtra("password", _password));
+        void SendId() => SendBroadcast(new Intent("UPDATE_ID").SetPackage(PackageName).PutExtra("id", _id).PutExtra("password", _password));
 
         sealed class IdSyncReceiver : BroadcastReceiver
         {
@@ -72,5 +67,7 @@ namespace Android_Remote_Viewer
             public IdSyncReceiver(ForegroundService service) { _service = service; }
             public override void OnReceive(Context context, Intent intent) => _service.SendId();
         }
+
+        sealed class ProjectionCallback : MediaProjection.Callback { }
     }
 }
