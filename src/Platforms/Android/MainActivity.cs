@@ -83,8 +83,7 @@ namespace Android_Remote_Viewer
 
         void StopBroadcast()
         {
-            var stopIntent = new Intent(this, typeof(ForegroundService));
-            StopService(stopIntent);
+            StopService(new Intent(this, typeof(ForegroundService)));
             _id?.SetText(string.Empty, TextView.BufferType.Normal);
             _pass?.SetText(string.Empty, TextView.BufferType.Normal);
             _connectedTechs?.SetText("Connected Technicians: 0", TextView.BufferType.Normal);
